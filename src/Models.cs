@@ -128,3 +128,7 @@ internal sealed record ClientConfig(string? ServerUrl, string? StreamKey, string
 internal sealed record ActivationResponse(bool Ok, string? StreamKey, string? Username);
 
 internal sealed record CatcherUpdateManifest(bool Ok, string? Name, string? Sha256, string? PublishedAt, string? DownloadUrl);
+
+internal sealed record ParsedKaspiDonation(string Sender, int Amount, string? Comment, string? YoutubeId);
+
+internal sealed record DonationPayload(string Sender, decimal Amount, string? Comment, string? YoutubeId);
