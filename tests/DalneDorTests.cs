@@ -62,8 +62,8 @@ public sealed class DalneDorTests
         Enqueue();
         await Catcher("old", _ => null).DeliverAsync();
         Assert.False(Queue()[0].Synced);
-        await Catcher("old", sent => sent.Contains("/activate") ? """{"ok": true, "streamKey": "new"}"""
-            : sent.StartsWith("GET /api/catcher/donations Bearer new") ? """[{"sender": "BOB", "amount": 150.99, "comment": " hi "}]""" : "401").DeliverAsync();
+        await Catcher("old", sent => sent.Contains("/activate") ? """{"ok": true, "streamKey": "new"}""" : !sent.Contains("Bearer new") ? "401"
+            : sent.StartsWith("GET") ? """[{"sender": "BOB", "amount": 150.99, "comment": " hi "}]""" : null).DeliverAsync();
         Assert.True(Queue()[0].Synced);
     }
 
