@@ -172,7 +172,7 @@ internal sealed class DonationCatcher
                 CreatedAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             });
             SaveQueue();
-            Console.WriteLine($"Queued {donation.Amount} tenge from {donation.Sender}.");
+            Console.WriteLine($"Queued from {donation.Sender}: {donation.Amount} tenge.");
         }
     }
 
@@ -199,7 +199,7 @@ internal sealed class DonationCatcher
                 }
 
                 SaveQueue();
-                Console.WriteLine($"Delivered {item.Amount} tenge from {item.Sender}.");
+                Console.WriteLine($"Delivered from {item.Sender}: {item.Amount} tenge.");
             }
         }
         catch (HttpRequestException exception)
