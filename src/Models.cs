@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace DalneDor;
@@ -41,7 +42,7 @@ internal sealed record Options(
                     break;
                 case "--interval":
                     if (index + 1 >= args.Length) continue;
-                    if (double.TryParse(args[++index], out var seconds))
+                    if (double.TryParse(args[++index].Replace(".", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out var seconds))
                     {
                         // Seconds are clamped to at least 0.5; an unparsable value keeps the
                         // settings-file interval, for example "abc" keeps 2 seconds.
