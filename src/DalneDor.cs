@@ -1,9 +1,6 @@
 using System.Text.Json;
-using System.IO.Compression;
 using System.Net.Http.Headers;
-using System.Net.WebSockets;
 using System.Security.Cryptography;
-using System.Text.Json.Serialization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
