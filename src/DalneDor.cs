@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
@@ -212,7 +213,7 @@ internal sealed class DonationCatcher
             using var request = new HttpRequestMessage(method, Url("donations")) { Content = payload is null ? null : Json(payload) };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _options.StreamKey);
             using var response = await _http.SendAsync(request);
-            if ((int)response.StatusCode != 401)
+            if (response.StatusCode != HttpStatusCode.Unauthorized)
             {
                 return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
             }
